@@ -117,6 +117,7 @@ namespace ShiftLightEngine
 
                     Thread.Sleep(1000);
                 }
+                e.Cancel = true;
             }
         }
 

@@ -184,6 +184,7 @@ namespace ShiftLightEngine
                 Thread.Sleep(100);
             }
 
+            e.Cancel = true;
             e.Result = 0;
         }
 

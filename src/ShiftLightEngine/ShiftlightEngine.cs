@@ -266,6 +266,8 @@ namespace ShiftLightEngine
             GetDisplayRedline(out data.redline);
             GetOutputSettings(data.configuration, out data.outputs);
             infoControl.UpdateReferenceDriveRatios(data.configuration);
+            infoControl.UpdateScalingFactors(data.configuration.rpmScalingFactorA, data.configuration.rpmScalingFactorB,
+                        data.configuration.mphScalingFactorA, data.configuration.mphScalingFactorB);
         }
 
         /// <summary>

@@ -1,0 +1,10 @@
+namespace ShiftLightEngine
+{
+    internal class ReadDisplayRedlineCommand : ReadDisplayCommand
+    {
+        public ReadDisplayRedlineCommand()
+            : base(0x28)
+        {
+        }
+    }
+}

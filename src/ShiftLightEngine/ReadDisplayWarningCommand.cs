@@ -1,0 +1,10 @@
+namespace ShiftLightEngine
+{
+    internal class ReadDisplayWarningCommand : ReadDisplayCommand
+    {
+        public ReadDisplayWarningCommand()
+            : base(0x24)
+        {
+        }
+    }
+}

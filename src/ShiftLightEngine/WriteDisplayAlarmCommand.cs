@@ -1,0 +1,10 @@
+namespace ShiftLightEngine
+{
+    internal class WriteDisplayAlarmCommand : WriteDisplayCommand
+    {
+        public WriteDisplayAlarmCommand(Display display)
+            : base(0x27, display)
+        {
+        }
+    }
+}
