@@ -26,9 +26,13 @@ namespace HEXReader
 
 
             // ProgMem is rebuilt at full capacity and filled with 0xFF, the erased value, so gaps
-            // in the file read as blank.
+            // in the file read as blank. The other regions are dropped, so only the file's own
+            // records fill them.
             hexread = new StreamReader(FileName);
             pic.ProgMem = new byte[pic.ProgMemCapacity];
+            pic.EEPROM = null;
+            pic.IDlocs = null;
+            pic.ConfigWords = null;
 
             for (int i = 0; i < pic.ProgMemCapacity; i++)
             {
@@ -36,14 +40,15 @@ namespace HEXReader
             }
 
             IsValid = true;
+            AddressMSB = 0x00;
 
             HexLine InputLine = new HexLine(hexread.ReadLine());
             if (InputLine.IsValid() == false)
             {
                 IsValid = false;
             }
-            // Parsing stops at the end-of-file record (type 01) or at the end of the stream.
-            while ((InputLine.Type != 0x01) && (hexread.EndOfStream != true))
+            // Parsing stops at the end-of-file record (type 01) or after the stream's last line.
+            while (InputLine.Type != 0x01)
             {
                 // Record types not listed here are ignored. So are data records whose AddressMSB
                 // selects none of the four regions.
@@ -143,6 +148,10 @@ namespace HEXReader
                             IsValid = false;
                         }
                         break;
+                }
+                if (hexread.EndOfStream)
+                {
+                    break;
                 }
                 InputLine = new HexLine(hexread.ReadLine());
                 if (InputLine.IsValid() == false)

@@ -84,7 +84,10 @@ namespace HEXReader
             s += "Program Memory:\r\n\r\n";
             s += "      00 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F\r\n";
 
-            s += ChunkDisplayArray(ref ProgMem);
+            if (ProgMem != null)
+            {
+                s += ChunkDisplayArray(ref ProgMem);
+            }
 
             s += "\r\nEEPROM:\r\n\r\n";
             if (EEPROM != null)

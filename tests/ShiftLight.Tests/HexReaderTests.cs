@@ -32,6 +32,11 @@ public class HexReaderTests
         Assert.Equal(new byte[] { 1, 2, 3, 4, 0, 0, 0, 0 }, pic.IDlocs);
         Assert.Equal(new byte[] { 0x0E, 0x3C }, pic.ConfigWords[0..2]);
         Assert.Equal(14, pic.ConfigWords.Length);
+
+        string programOnly = Path.GetTempFileName();
+        File.WriteAllText(programOnly, ":04001000AABBCCDDDE\n:00000001FF\n");
+        new HexInterpreter(programOnly).ReadHEX(pic);
+        Assert.Equal(((byte[])null, (byte[])null, (byte[])null), (pic.EEPROM, pic.IDlocs, pic.ConfigWords));
     }
 
     [Theory]
@@ -71,5 +76,6 @@ public class HexReaderTests
         Assert.Equal("[0000]11 22 FF FF FF FF FF FF FF FF FF FF FF FF FF FF", lines[8]);
         Assert.Equal("", lines[9]);
         Assert.Equal("01 02 03 04 00 00 00 00", lines[12]);
+        Assert.StartsWith("Program Memory:\r\n", new VirtualPIC(VirtualPIC.ChipType.PIC18F2455).ToString());
     }
 }
