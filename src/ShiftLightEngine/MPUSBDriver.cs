@@ -81,7 +81,7 @@ namespace ShiftLightEngine {
 
 		private BoardState state;
 
-		private StreamWriter sw = new StreamWriter("TestFile.txt");
+		private StreamWriter sw;
 		private char[] hex = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'A', 'B', 'C', 'D', 'E', 'F' };
 
 		#region commands
@@ -118,8 +118,12 @@ namespace ShiftLightEngine {
 
 
 		private void Close() {
-			_MPUSBClose(outPipe);
-			_MPUSBClose(inPipe);
+			if (outPipe != INVALID_HANDLE)
+				_MPUSBClose(outPipe);
+			if (inPipe != INVALID_HANDLE)
+				_MPUSBClose(inPipe);
+			outPipe = INVALID_HANDLE;
+			inPipe = INVALID_HANDLE;
 		}
 
 		unsafe public void SendReceive(ref byte[] data, UInt32 lenToRead) {
@@ -182,6 +186,8 @@ namespace ShiftLightEngine {
 
 		private void DumpData(byte[] data, bool succes)
 		{
+			if (sw == null)
+				sw = new StreamWriter("TestFile.txt") { AutoFlush = true };
 			if (!succes)
 				sw.Write("!!! WRITE FAILED ");
 			sw.Write(DateTime.Now);

@@ -98,6 +98,11 @@ namespace ShiftLightEngine
                     {
                         BoardStateChanged(BoardState.BOARD_DISCONNECTED);
                     }
+                    else
+                    {
+                        // Timed out still in normal mode, where live readings go on.
+                        state = State.NORMAL;
+                    }
                     break;
                 case State.ENTERING_NORMAL:
                     if (boardState == BoardState.BOARD_NORMAL)
@@ -107,6 +112,11 @@ namespace ShiftLightEngine
                     else if (boardState == BoardState.BOARD_DISCONNECTED)
                     {
                         BoardStateChanged(BoardState.BOARD_DISCONNECTED);
+                    }
+                    else
+                    {
+                        // Timed out still in boot mode.
+                        state = State.BOOT;
                     }
                     break;
                 default:
@@ -139,7 +149,10 @@ namespace ShiftLightEngine
 
                 UpdateEndedArgs args = new UpdateEndedArgs();
                 args.succes = succes;
-                UpdateEndedEvent(this, args);
+                if (UpdateEndedEvent != null)
+                {
+                    UpdateEndedEvent(this, args);
+                }
             }
             else if (boardState == BoardState.BOARD_DISCONNECTED)
             {
@@ -189,10 +202,18 @@ namespace ShiftLightEngine
                     Configuration configuration;
                     GetConfiguration(out configuration);
 
-                    infoControl.UpdateScalingFactors(configuration.rpmScalingFactorA, configuration.rpmScalingFactorB, 
-                        configuration.mphScalingFactorA, configuration.mphScalingFactorB);
+                    // A failed read keeps the factors of the last import. Where it found the unit
+                    // gone, the engine has already moved on and follows the plug-in instead.
+                    if (configuration != null)
+                    {
+                        infoControl.UpdateScalingFactors(configuration.rpmScalingFactorA, configuration.rpmScalingFactorB, 
+                            configuration.mphScalingFactorA, configuration.mphScalingFactorB);
+                    }
 
-                    infoControl.Start();
+                    if (state == State.NORMAL)
+                    {
+                        infoControl.Start();
+                    }
                     break;
             }
         }
@@ -265,9 +286,12 @@ namespace ShiftLightEngine
             GetDisplayAlarm(out data.alarm);
             GetDisplayRedline(out data.redline);
             GetOutputSettings(data.configuration, out data.outputs);
-            infoControl.UpdateReferenceDriveRatios(data.configuration);
-            infoControl.UpdateScalingFactors(data.configuration.rpmScalingFactorA, data.configuration.rpmScalingFactorB,
-                        data.configuration.mphScalingFactorA, data.configuration.mphScalingFactorB);
+            if (data.configuration != null)
+            {
+                infoControl.UpdateReferenceDriveRatios(data.configuration);
+                infoControl.UpdateScalingFactors(data.configuration.rpmScalingFactorA, data.configuration.rpmScalingFactorB,
+                            data.configuration.mphScalingFactorA, data.configuration.mphScalingFactorB);
+            }
         }
 
         /// <summary>

@@ -833,7 +833,8 @@ namespace ShiftLightEngine {
 			try {
 				// Try to deserialize state data from binary
 				IFormatter formatter = new BinaryFormatter();
-				Stream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+				formatter.Binder = new ShiftlightDataBinder();
+				using Stream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 				currentData = (ShiftlightData)formatter.Deserialize(stream);
 				currentData.LoadDefaults();
 				stream.Close();
@@ -853,6 +854,7 @@ namespace ShiftLightEngine {
 				AppSettings.SaveValue("/Settings/LastSaved", currentFilePath);
 			}
 			if(engine.EngineState == State.NORMAL) {
+				boardSync = boardData == currentData;
 				boardSyncDelegate(boardSync);
 			}
 			return true;

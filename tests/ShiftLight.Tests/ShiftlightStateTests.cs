@@ -125,6 +125,22 @@ public class ShiftlightStateTests : IDisposable
     }
 
     [Fact]
+    public void StartAfterTheUnitWasUnpluggedFollowsItAndItsPlugIn()
+    {
+        PutOnUnit(new ShiftlightData());
+        Init();
+        StandInUnit.SetMode(StandInUnit.Unplugged);
+
+        state.Start();
+
+        Assert.Equal(State.DISCONNECTED, NextState());
+        Thread.Sleep(700);
+        StandInUnit.SetMode(StandInUnit.Normal);
+        Assert.Equal(State.NORMAL, NextState());
+        Assert.Equal(5000, Reading().RPM);
+    }
+
+    [Fact]
     public void LiveReadingsComeFromTheTickCountsAndTheScalingFactors()
     {
         PutOnUnit(new ShiftlightData());
