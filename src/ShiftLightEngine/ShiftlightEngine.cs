@@ -394,7 +394,8 @@ namespace ShiftLightEngine
                 }
             }
 
-            // Scaling factors change only after every block has been verified.
+            // Scaling factors and gear thresholds change only after every block has been verified.
+            infoControl.UpdateReferenceDriveRatios(data.configuration);
             infoControl.UpdateScalingFactors(data.configuration.rpmScalingFactorA, data.configuration.rpmScalingFactorB,
                         data.configuration.mphScalingFactorA, data.configuration.mphScalingFactorB);
 

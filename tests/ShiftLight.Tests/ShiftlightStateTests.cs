@@ -153,6 +153,13 @@ public class ShiftlightStateTests : IDisposable
         StandInUnit.SetTicks(65535, 65535);
         reading = Reading();
         Assert.Equal((-1, -1, -1), (reading.RPM, reading.WS, reading.Gear));
+
+        StandInUnit.SetTicks(9000, 4848);
+        ShiftlightData data = new ShiftlightData();
+        data.configuration.tireDiameter = 16;
+        state.SetCurrentData(data);
+        state.Export();
+        Assert.Equal(5, Reading().Gear);
     }
 
     [Fact]
