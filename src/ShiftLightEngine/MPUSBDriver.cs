@@ -203,7 +203,7 @@ namespace ShiftLightEngine {
 		public BoardState GetBoardState() {
 		
 			lock (this) {
-				BoardState states;
+				BoardState detected;
 				UInt32 normalDevices = _MPUSBGetDeviceCount(useOldDriver ? VID_PID_NORMAL_OLD : VID_PID_NORMAL_NEW);
 				UInt32 bootDevices = _MPUSBGetDeviceCount(useOldDriver ? VID_PID_BOOTLOAD_OLD : VID_PID_BOOTLOAD_NEW);
 
@@ -211,16 +211,16 @@ namespace ShiftLightEngine {
 				// normal. Any other count, such as two normal devices or boot devices with no
 				// normal one, is treated as boot mode.
 				if((normalDevices + bootDevices) == 0)
-					states = BoardState.BOARD_DISCONNECTED;
+					detected = BoardState.BOARD_DISCONNECTED;
 				else if(normalDevices == 1)
-					states = BoardState.BOARD_NORMAL;
+					detected = BoardState.BOARD_NORMAL;
 				else
-					states = BoardState.BOARD_BOOT;
+					detected = BoardState.BOARD_BOOT;
 
 				// Pipes are reopened only when the detected state changes, so repeated polling
 				// keeps the current handles.
-				if (states != state) {
-					state = states;
+				if (detected != state) {
+					state = detected;
 					Close();
 					Open();
 				}

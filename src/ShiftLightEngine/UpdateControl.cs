@@ -147,13 +147,13 @@ namespace ShiftLightEngine
                 for (int i = 0; i < 16; i++)
                     bufferData[i] = vpic.ProgMem[j + i];
 
-                WriteFlashCommand f = new WriteFlashCommand(TempAddress, bufferData);
-                f.Execute();
+                WriteFlashCommand writeFlash = new WriteFlashCommand(TempAddress, bufferData);
+                writeFlash.Execute();
 
-                ReadFlashCommand g = new ReadFlashCommand(TempAddress, bufferData.Length);
-                g.Execute();
+                ReadFlashCommand readFlash = new ReadFlashCommand(TempAddress, bufferData.Length);
+                readFlash.Execute();
 
-                if (Compare(bufferData, g.DataOut) != true)
+                if (Compare(bufferData, readFlash.DataOut) != true)
                 {
                     throw new Exception();
                 }
@@ -202,12 +202,12 @@ namespace ShiftLightEngine
                 observer.UpdateEnded(false);
                 return;
             }
-            int action = (int)e.Result;
-            if (action == 1)
+            int result = (int)e.Result;
+            if (result == 1)
             {
                 observer.UpdateEnded(true);
             }
-            else if (action == 0)
+            else if (result == 0)
             {
                 observer.UpdateEnded(false);
             }
