@@ -99,7 +99,7 @@ namespace HEXReader
                 return false;
             // If the sum is a multiple of 0x100, this yields 0x100, which truncates to 0 as a byte
             // and so matches a zero checksum.
-            int LineSum = (int)(this.Length + this.Address[0] + this.Address[1] + this.Type);
+            int LineSum = this.Length + this.Address[0] + this.Address[1] + this.Type;
             for (int i = 0; i < this.Length; i++)
             {
                 LineSum += this.Data[i];

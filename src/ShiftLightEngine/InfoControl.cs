@@ -56,7 +56,7 @@ namespace ShiftLightEngine
                     // Each threshold is the gear ratio scaled by the tire diameter and fixed unit
                     // constants. Exactly six gear ratios are read, so configuration.gearRatios
                     // needs at least six entries.
-                    this.referenceDriveRatioMin[i] = configuration.gearRatios[i] * 1609 / 60 / 3.14f / 0.0254f / (float)configuration.tireDiameter;
+                    this.referenceDriveRatioMin[i] = configuration.gearRatios[i] * 1609 / 60 / 3.14f / 0.0254f / configuration.tireDiameter;
                     // Thresholds are lowered by 5% so a reading slightly under a gear's nominal
                     // ratio still counts as that gear.
                     this.referenceDriveRatioMin[i] *= 0.95f;
@@ -137,7 +137,7 @@ namespace ShiftLightEngine
                             // A WS of zero gives an infinite ratio, or NaN when RPM is also zero.
                             // Infinity falls through to gear 1, and NaN fails every comparison and
                             // stays at gear 6.
-                            float driveRatio = (float)infoParameters.RPM / (float)infoParameters.WS;
+                            float driveRatio = (float)infoParameters.RPM / infoParameters.WS;
 
                             // The checks must stay in this order. Each later test overrides the
                             // earlier one, so the last threshold exceeded wins and lower gears

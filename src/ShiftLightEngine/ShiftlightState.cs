@@ -378,7 +378,7 @@ namespace ShiftLightEngine {
 		}
 
 		public ushort GetMphByCounterTicks(ushort counterTicks) {
-			return (ushort)((float)mphScalingFactorA * 3000000 / counterTicks + mphScalingFactorB);
+			return (ushort)(mphScalingFactorA * 3000000 / counterTicks + mphScalingFactorB);
 		}
 
 		public enum TransmissionType { Speed6, Speed5 };
