@@ -51,7 +51,7 @@ namespace ShiftLightEngine
             // sees a half-updated table.
             lock (infoWorker)
             {
-                for (i = 0; i < 6; i++)
+                for (i = 0; i < Settings.MaxGearPosition; i++)
                 {
                     // Each threshold is the gear ratio scaled by the tire diameter and fixed unit
                     // constants. Exactly six gear ratios are read, so configuration.gearRatios

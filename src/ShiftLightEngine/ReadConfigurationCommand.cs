@@ -23,7 +23,7 @@ namespace ShiftLightEngine
         protected override void ReadReply(BinaryReader reply)
         {
             configuration = new Configuration();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Settings.MaxGearPosition; i++)
             {
                 configuration.gearRatios[i] = reply.ReadSingle();
             }

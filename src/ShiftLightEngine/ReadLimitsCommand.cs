@@ -28,7 +28,7 @@ namespace ShiftLightEngine
             limits.redLine = configuration.GetRpmByCounterTicks(reply.ReadUInt16());
             limits.alarmOnNg = configuration.GetRpmByCounterTicks(reply.ReadUInt16());
             limits.warningOnNg = configuration.GetRpmByCounterTicks(reply.ReadUInt16());
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Settings.MaxGearPosition; i++)
             {
                 limits.limitsOnGear[i].alarmOn = configuration.GetRpmByCounterTicks(reply.ReadUInt16());
                 limits.limitsOnGear[i].warningOn = configuration.GetRpmByCounterTicks(reply.ReadUInt16());

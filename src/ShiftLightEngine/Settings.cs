@@ -22,8 +22,7 @@ namespace ShiftLightEngine
     public class Settings
     {
         /// <summary>
-        /// Upper bound for gear positions; other classes in this layer read it, as this file shows
-        /// none of its uses.
+        /// Upper bound for gear positions: the gears that limits and gear ratios are kept for.
         /// </summary>
         public const int MaxGearPosition = 6;
         public const bool IsBoardSimulated = false;

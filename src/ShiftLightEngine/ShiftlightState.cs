@@ -74,15 +74,15 @@ namespace ShiftLightEngine {
 		public const ushort MinRpm = 750;
 
 		public Limits() {
-			limitsOnGear = new LimitsOnGear[6];
-			for(int i = 0; i < 6; i++) {
+			limitsOnGear = new LimitsOnGear[Settings.MaxGearPosition];
+			for(int i = 0; i < Settings.MaxGearPosition; i++) {
 				limitsOnGear[i] = new LimitsOnGear();
 			}
 		}
 
 		public Limits(Limits limits) {
-			limitsOnGear = new LimitsOnGear[6];
-			for(int i = 0; i < 6; i++) {
+			limitsOnGear = new LimitsOnGear[Settings.MaxGearPosition];
+			for(int i = 0; i < Settings.MaxGearPosition; i++) {
 				limitsOnGear[i] = new LimitsOnGear(limits.limitsOnGear[i]);
 			}
 			redLine = limits.redLine;
@@ -93,7 +93,7 @@ namespace ShiftLightEngine {
 		public static bool operator == (Limits a, Limits b) {
 			if(ReferenceEquals(a, b)) { return true; }
 			if(((object)a == null) || ((object)b == null)) { return false; }
-			for(int i = 0; i < 6; i++) {
+			for(int i = 0; i < Settings.MaxGearPosition; i++) {
 				if(a.limitsOnGear[i] != b.limitsOnGear[i]) { return false; }
 			}
 			return a.redLine == b.redLine
@@ -130,7 +130,7 @@ namespace ShiftLightEngine {
 					return false;
 				}
 			} else {
-				for(int i = 0; i < 6; i++) {
+				for(int i = 0; i < Settings.MaxGearPosition; i++) {
 					if(!limitsOnGear[i].Validate(i + 1, out error)) { return false; }
 					if(limitsOnGear[i].alarmOn > redLine) {
 						error = String.Format("Gear Position {0}:\nAlarm Limit must be less than Engine Redline Limit!", (i + 1));
@@ -350,8 +350,8 @@ namespace ShiftLightEngine {
 		public Configuration() { }
 
 		public Configuration(Configuration configuration) {
-			gearRatios = new float[6];
-			for(int i = 0; i < 6; i++) {
+			gearRatios = new float[Settings.MaxGearPosition];
+			for(int i = 0; i < Settings.MaxGearPosition; i++) {
 				gearRatios[i] = configuration.gearRatios[i];
 			}
 			tireDiameter = configuration.tireDiameter;
@@ -387,7 +387,7 @@ namespace ShiftLightEngine {
 		public static bool operator == (Configuration a, Configuration b) {
 			if(ReferenceEquals(a, b)) { return true; }
 			if(((object)a == null) || ((object)b == null)) { return false; }
-			for(int i = 0; i < 6; i++) {
+			for(int i = 0; i < Settings.MaxGearPosition; i++) {
 				if(a.gearRatios[i] != b.gearRatios[i]) { return false; }
 			}
 			return a.tireDiameter == b.tireDiameter
@@ -417,7 +417,7 @@ namespace ShiftLightEngine {
 
 			if(speedSignal == SpeedSignal.Used) {
 				float prev = 0;
-				for(int i = 0; i < 6; i++) {
+				for(int i = 0; i < Settings.MaxGearPosition; i++) {
 					if(gearRatios[i] < MinOverallGearRatio || gearRatios[i] > MaxOverallGearRatio) {
 						error = String.Format("Gear Position {0}:\nOverall gear ratio out of range. Must be between {1} and {2}", (i + 1), MinOverallGearRatio, MaxOverallGearRatio);
 						return false;
@@ -464,7 +464,7 @@ namespace ShiftLightEngine {
 		public static bool operator == (OutputSettings a, OutputSettings b) {
 			if(ReferenceEquals(a, b)) { return true; }
 			if(((object)a == null) || ((object)b == null)) { return false; }
-			for(int i = 0; i < 4; i++) {
+			for(int i = 0; i < Count; i++) {
 				if(  a.status != b.status
 					 || a.rpmLimits[i] != b.rpmLimits[i]
 					 || a.mphLimits[i] != b.mphLimits[i]
@@ -490,13 +490,13 @@ namespace ShiftLightEngine {
 				return true;
 			}
 
-			for(int i = 0; i < 4; i++) {
-				if(rpmLimits[i] < 750 || rpmLimits[i] > 9999) {
-					error = String.Format("Output {0}:\nRPM Limit out of range. Must be between {1} and {2}!", (i + 1), 750, 9999);
+			for(int i = 0; i < Count; i++) {
+				if(rpmLimits[i] < Limits.MinRpm || rpmLimits[i] > Limits.MaxRpm) {
+					error = String.Format("Output {0}:\nRPM Limit out of range. Must be between {1} and {2}!", (i + 1), Limits.MinRpm, Limits.MaxRpm);
 					return false;
 				}
-				if(mphLimits[i] < 10 || mphLimits[i] > 200) {
-					error = String.Format("Output {0}:\nMPH Limit out of range. Must be between {1} and {2}!", (i + 1), 10, 200);
+				if(mphLimits[i] < MinMph || mphLimits[i] > MaxMph) {
+					error = String.Format("Output {0}:\nMPH Limit out of range. Must be between {1} and {2}!", (i + 1), MinMph, MaxMph);
 					return false;
 				}
 			}

@@ -17,7 +17,7 @@ namespace ShiftLightEngine
 
         protected override void WriteArguments(BinaryWriter request)
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Settings.MaxGearPosition; i++)
             {
                 request.Write(configuration.gearRatios[i]);
             }

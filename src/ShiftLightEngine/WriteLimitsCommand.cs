@@ -23,7 +23,7 @@ namespace ShiftLightEngine
             request.Write(configuration.GetCounterTicksByRpm(limits.redLine));
             request.Write(configuration.GetCounterTicksByRpm(limits.alarmOnNg));
             request.Write(configuration.GetCounterTicksByRpm(limits.warningOnNg));
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Settings.MaxGearPosition; i++)
             {
                 request.Write(configuration.GetCounterTicksByRpm(limits.limitsOnGear[i].alarmOn));
                 request.Write(configuration.GetCounterTicksByRpm(limits.limitsOnGear[i].warningOn));
