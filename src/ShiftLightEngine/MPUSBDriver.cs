@@ -145,7 +145,6 @@ namespace ShiftLightEngine {
 				// so they stay closed until Reset or a state change reopens them.
 				if(result != 1)
 				{
-					PrintData(data);
 					Close();
 					throw new DriverException(DriverException.Type.WriteFailed);
 				}
@@ -174,13 +173,6 @@ namespace ShiftLightEngine {
 					Close();
 					throw new DriverException(DriverException.Type.InvalidReadLength);
 				}
-			}
-		}
-
-		private void PrintData(byte[] data)
-		{
-			foreach (byte b in data)
-			{
 			}
 		}
 
