@@ -8,7 +8,6 @@ namespace HEXReader
     /// </summary>
     internal class HexLine
     {
-        private int Discarded;
         public byte Length;
         public byte[] Address = new byte[2];
         public byte Type;
@@ -57,7 +56,7 @@ namespace HEXReader
                 return;
             }
             // Skips the first character, the ':' start code, without checking it.
-            ByteLine = HexEncoding.GetBytes(line.Substring(1, line.Length - 1), out Discarded); 
+            ByteLine = HexEncoding.GetBytes(line.Substring(1), out _);
             // A record needs 5 bytes (count, two address bytes, type, checksum) plus the data
             // bytes given by the count. The checksum is taken from the last byte, so any extra
             // bytes sit between data and checksum.
